@@ -379,7 +379,7 @@ public partial class SystemManagementPage : UserControl
         // Status is read fresh here so the activation window starts from the current state rather
         // than what the page last displayed.
         var status = LicenseService.GetCurrentStatus();
-        var window = new LicenseActivationWindow(status)
+        var window = new LicenseActivationWindow(status, false)
         {
             Owner = Window.GetWindow(this)
         };
