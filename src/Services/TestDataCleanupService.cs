@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace MemberOrganizationSystem.Services;
 
-public sealed record TestDataCleanupResult(TestDataSummary Deleted, string BackupPath);
-
 public static class TestDataCleanupService
 {
     public static bool IsEngineer(SystemUser? user) => user?.Role == UserRoles.Engineer;
