@@ -104,7 +104,17 @@ public static class LicenseService
             return false;
         }
 
-        var file = ReadOrStartTrial();
+        LicenseFile file;
+        try
+        {
+            file = ReadOrStartTrial();
+        }
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        {
+            // The licence file cannot be read: the verified key goes into a new one.
+            file = new LicenseFile(DateTime.Now, null);
+        }
+
         WriteFile(file with { LicenseKey = key });
         message = "授權成功，感謝您的使用。";
         return true;
