@@ -395,10 +395,10 @@ public static class ExcelService
                 AddError(row, "不可將自己設為安置人。");
         }
 
-        // Maps "parentNo|side" to the member that holds that slot, first from the database and
-        // then claimed by file rows in file order.
+        // Maps "parentNo|side" to the member that holds that slot, first from the database members
+        // that the file does not place anew and then claimed by file rows in file order.
         var occupied = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var member in existing.Where(x => x.PlacementMemberId.HasValue && !string.IsNullOrWhiteSpace(x.PlacementSide)))
+        foreach (var member in existing.Where(x => x.PlacementMemberId.HasValue && !string.IsNullOrWhiteSpace(x.PlacementSide) && !records2.ContainsKey(x.MemberNo)))
         {
             var parent = existing.FirstOrDefault(x => x.Id == member.PlacementMemberId!.Value)?.MemberNo;
             // A placement Id that matches no loaded member adds no entry.
@@ -407,10 +407,10 @@ public static class ExcelService
         foreach (var record in records.Where(x => !string.IsNullOrWhiteSpace(x.PlacementNo)))
         {
             var key = $"{record.PlacementNo}|{record.PlacementSide}";
-            // A row that keeps its own existing slot passes because the occupant is itself. For
-            // example, if M0003 already holds M0001|左區, a new row placing another member at M0001
-            // 左區 gets an error naming M0003, and any later file row claiming the same slot also
-            // fails against the first claimant.
+            // A row that keeps its own existing slot passes, since a file member's database slot
+            // is not entered above. For example, if M0003, absent from the file, already holds
+            // M0001|左區, a new row placing another member at M0001 左區 gets an error naming M0003,
+            // and any later file row claiming the same slot also fails against the first claimant.
             if (occupied.TryGetValue(key, out var occupant) && !string.Equals(occupant, record.MemberNo, StringComparison.OrdinalIgnoreCase))
                 AddError(preview.First(x => x.RowNumber == record.RowNumber), $"安置位置已被會員 {occupant} 使用。");
             else occupied[key] = record.MemberNo;

@@ -135,6 +135,7 @@ public partial class MemberEditWindow : Window
         try
         {
             await using var db = new AppDbContext();
+            await using var transaction = await db.Database.BeginTransactionAsync();
 
             // Auto-generate member number if blank
             if (string.IsNullOrWhiteSpace(memberNo))
@@ -226,8 +227,9 @@ public partial class MemberEditWindow : Window
             AuditService.Add(db, _currentUser, "會員管理", action, $"{memberNo}－{name}");
             await db.SaveChangesAsync();
             // Recalculation runs after SaveChangesAsync so it reads the new sponsor and placement
-            // links.
+            // links; if it throws, nothing is committed.
             await OrganizationService.RecalculateAllPvAsync(db);
+            await transaction.CommitAsync();
 
             DialogResult = true;
         }

@@ -1,9 +1,9 @@
 /*
  * Fills a member picker when the window loads, and on save checks the selection, a non-zero amount
  * and a non-blank reason before writing anything. A valid save adds a PV transaction and an audit
- * entry in one SaveChangesAsync. It then recalculates every member's PV on the same context and
- * closes the dialog with a true result. Load and save each open their own short-lived
- * AppDbContext.
+ * entry in one SaveChangesAsync. It then recalculates every member's PV on the same context, commits
+ * the database transaction that holds all three, and closes the dialog with a true result. Load
+ * and save each open their own short-lived AppDbContext.
  */
 using MemberOrganizationSystem.Data;
 using MemberOrganizationSystem.Models;
@@ -52,13 +52,15 @@ public partial class PvAdjustmentWindow : Window
         try
         {
             await using var db = new AppDbContext();
+            await using var transaction = await db.Database.BeginTransactionAsync();
             var member = await db.Members.FirstOrDefaultAsync(x => x.Id == memberId) ?? throw new InvalidOperationException("找不到會員資料。 ");
             db.PvTransactions.Add(new PvTransaction { MemberId = memberId, Amount = amount, Type = type, Reason = reason, CreatedAt = DateTime.Now });
             AuditService.Add(db, _currentUser, "PV點數管理", "人工調整PV", $"{member.MemberNo}－{member.Name}｜{amount:N2}｜{reason}");
             await db.SaveChangesAsync();
-            // Runs after the save so the new row is counted; if it throws, the transaction stays
-            // saved and the dialog stays open.
+            // Runs after the save so the new row is counted; if it throws, nothing is committed
+            // and the dialog stays open.
             await OrganizationService.RecalculateAllPvAsync(db);
+            await transaction.CommitAsync();
             DialogResult = true;
         }
         catch (Exception ex) { ShowError("儲存失敗：" + ex.Message); }

@@ -86,8 +86,20 @@ public class ExcelServiceTests : DatabaseTest
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => ExcelService.ImportMembersAsync(links, Admin));
         Assert.Contains("匯入資料仍有錯誤", error.Message);
-        await using var db = new AppDbContext();
-        Assert.Equal(0, await db.Members.CountAsync());
+        await using (var db = new AppDbContext())
+            Assert.Equal(0, await db.Members.CountAsync());
+
+        // Slots held in the database free up when the file places their members elsewhere.
+        var parent = await AddMemberAsync("M0001");
+        await AddMemberAsync("M0002", parent, parent, "左區");
+        await AddMemberAsync("M0003", parent, parent, "右區");
+        var moved = WriteSheet("moved.xlsx", MemberColumns,
+            ["M0002", "乙", "M0001", "M0001", "右區"],
+            ["M0003", "丙", "M0001", "M0002", "左區"],
+            ["M0004", "丁", "M0001", "M0001", "左區"]);
+        Assert.True((await ExcelService.ValidateMemberImportAsync(moved)).IsValid);
+        var taken = WriteSheet("taken.xlsx", MemberColumns, ["M0005", "戊", "", "M0001", "左區"]);
+        Assert.Contains("安置位置已被會員 M0002 使用", (await ExcelService.ValidateMemberImportAsync(taken)).Rows[0].Message);
     }
 
     [Fact]
