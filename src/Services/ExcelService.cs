@@ -373,8 +373,8 @@ public static class ExcelService
         records = AssignAutoMemberNumbers(records, existingMap.Keys, preview);
         // ToDictionary cannot fail on duplicates here, because the reader already flagged repeated
         // numbers and each generated code is added to the used set.
-        var records2 = records.ToDictionary(x => x.MemberNo, StringComparer.OrdinalIgnoreCase);
-        var numbers = existingMap.Keys.Concat(records2.Keys).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var recordMap = records.ToDictionary(x => x.MemberNo, StringComparer.OrdinalIgnoreCase);
+        var numbers = existingMap.Keys.Concat(recordMap.Keys).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Every record has a preview row with the same RowNumber, since the reader adds both in
         // the same loop step, so First always finds it.
@@ -398,7 +398,7 @@ public static class ExcelService
         // Maps "parentNo|side" to the member that holds that slot, first from the database members
         // that the file does not place anew and then claimed by file rows in file order.
         var occupied = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var member in existing.Where(x => x.PlacementMemberId.HasValue && !string.IsNullOrWhiteSpace(x.PlacementSide) && !records2.ContainsKey(x.MemberNo)))
+        foreach (var member in existing.Where(x => x.PlacementMemberId.HasValue && !string.IsNullOrWhiteSpace(x.PlacementSide) && !recordMap.ContainsKey(x.MemberNo)))
         {
             var parent = existing.FirstOrDefault(x => x.Id == member.PlacementMemberId!.Value)?.MemberNo;
             // A placement Id that matches no loaded member adds no entry.
@@ -590,22 +590,22 @@ public static class ExcelService
             if (string.IsNullOrWhiteSpace(no) && string.IsNullOrWhiteSpace(name)) continue;
             // The key stays a placeholder until AssignAutoMemberNumbers replaces it with the
             // generated code.
-            var p = new ImportPreviewRow { RowNumber = row, Key = string.IsNullOrWhiteSpace(no) ? "（自動編號）" : no, Name = name, Status = "可匯入" };
-            preview.Add(p);
-            if (string.IsNullOrWhiteSpace(name)) AddError(p, "姓名為必填。");
+            var previewRow = new ImportPreviewRow { RowNumber = row, Key = string.IsNullOrWhiteSpace(no) ? "（自動編號）" : no, Name = name, Status = "可匯入" };
+            preview.Add(previewRow);
+            if (string.IsNullOrWhiteSpace(name)) AddError(previewRow, "姓名為必填。");
             // HashSet.Add returns false on a repeat, so the second and later rows with the same
             // number are flagged and the first is not; "m0001" and "M0001" count as the same
             // number.
-            if (!string.IsNullOrWhiteSpace(no) && !keys.Add(no)) AddError(p, "Excel 內會員編號重複。");
+            if (!string.IsNullOrWhiteSpace(no) && !keys.Add(no)) AddError(previewRow, "Excel 內會員編號重複。");
             var joinText = GetCell(ws, row, headers, "加入日期");
             var join = DateTime.Today;
             // A blank date defaults to today. A date that cannot be parsed leaves join at
             // DateTime.MinValue, but that row is marked as an error anyway.
-            if (!string.IsNullOrWhiteSpace(joinText) && !TryParseDate(joinText, out join)) AddError(p, "加入日期格式錯誤。");
+            if (!string.IsNullOrWhiteSpace(joinText) && !TryParseDate(joinText, out join)) AddError(previewRow, "加入日期格式錯誤。");
             var side = NormalizeSide(GetCell(ws, row, headers, "安置位置"));
             // The raw cell is read again so that a blank side is allowed while text that is filled
             // in but not recognized is rejected.
-            if (!string.IsNullOrWhiteSpace(GetCell(ws, row, headers, "安置位置")) && string.IsNullOrWhiteSpace(side)) AddError(p, "安置位置只可填左區或右區。");
+            if (!string.IsNullOrWhiteSpace(GetCell(ws, row, headers, "安置位置")) && string.IsNullOrWhiteSpace(side)) AddError(previewRow, "安置位置只可填左區或右區。");
             // Only the number and name are trimmed again here; GetCell has already trimmed every
             // value, and the status is reduced to 啟用 or 停用.
             records.Add(new MemberImportRecord(row, no.Trim(), name.Trim(), GetCell(ws, row, headers, "身分證字號"), GetCell(ws, row, headers, "手機"), GetCell(ws, row, headers, "Email"), GetCell(ws, row, headers, "地址"), join, GetCell(ws, row, headers, "會員等級"), GetCell(ws, row, headers, "推薦人編號"), GetCell(ws, row, headers, "安置人編號"), side, NormalizeStatus(GetCell(ws, row, headers, "狀態")), GetCell(ws, row, headers, "備註")));
@@ -634,15 +634,15 @@ public static class ExcelService
             var name = GetCell(ws, row, headers, "商品名稱");
             // As with members, a row is skipped only when both the code and the name are blank.
             if (string.IsNullOrWhiteSpace(no) && string.IsNullOrWhiteSpace(name)) continue;
-            var p = new ImportPreviewRow { RowNumber = row, Key = string.IsNullOrWhiteSpace(no) ? "（自動編號）" : no, Name = name, Status = "可匯入" };
-            preview.Add(p);
-            if (string.IsNullOrWhiteSpace(name)) AddError(p, "商品名稱為必填。");
-            if (!string.IsNullOrWhiteSpace(no) && !keys.Add(no)) AddError(p, "Excel 內商品編號重複。");
+            var previewRow = new ImportPreviewRow { RowNumber = row, Key = string.IsNullOrWhiteSpace(no) ? "（自動編號）" : no, Name = name, Status = "可匯入" };
+            preview.Add(previewRow);
+            if (string.IsNullOrWhiteSpace(name)) AddError(previewRow, "商品名稱為必填。");
+            if (!string.IsNullOrWhiteSpace(no) && !keys.Add(no)) AddError(previewRow, "Excel 內商品編號重複。");
             // A failed price, point-value or stock parse adds an error to the row and stores 0, so
             // reading goes on and every problem is reported together.
-            var price = ParseDecimal(GetCell(ws, row, headers, "售價"), p, "售價");
-            var pv = ParseDecimal(GetCell(ws, row, headers, "商品PV"), p, "商品PV");
-            var stock = ParseInt(GetCell(ws, row, headers, "庫存數量"), p, "庫存數量");
+            var price = ParseDecimal(GetCell(ws, row, headers, "售價"), previewRow, "售價");
+            var pv = ParseDecimal(GetCell(ws, row, headers, "商品PV"), previewRow, "商品PV");
+            var stock = ParseInt(GetCell(ws, row, headers, "庫存數量"), previewRow, "庫存數量");
             records.Add(new ProductImportRecord(row, no.Trim(), name.Trim(), price, pv, stock, ParseActive(GetCell(ws, row, headers, "啟用狀態")), GetCell(ws, row, headers, "備註")));
         }
         return records;

@@ -111,11 +111,11 @@ public static class OrganizationService
 
         // Only the first child on each side is a root; other children with the same side are
         // counted only if they are reachable below that root.
-        var root = children.GetValueOrDefault(memberId)?.FirstOrDefault(x => x.PlacementSide == "左區");
-        var left = CalculateSubtree(root);
+        var leftRoot = children.GetValueOrDefault(memberId)?.FirstOrDefault(x => x.PlacementSide == "左區");
+        var left = CalculateSubtree(leftRoot);
         
-        var rootR = children.GetValueOrDefault(memberId)?.FirstOrDefault(x => x.PlacementSide == "右區");
-        var right = CalculateSubtree(rootR);
+        var rightRoot = children.GetValueOrDefault(memberId)?.FirstOrDefault(x => x.PlacementSide == "右區");
+        var right = CalculateSubtree(rightRoot);
 
         return new PlacementStatistics(left.Count, right.Count, left.Pv, right.Pv);
 

@@ -297,7 +297,7 @@ public partial class MemberEditWindow : Window
     {
         // " a " becomes "a", while blank or whitespace-only input becomes null, so optional fields
         // are stored as null instead of as empty strings.
-        var v = value?.Trim();
-        return string.IsNullOrWhiteSpace(v) ? null : v;
+        var trimmed = value?.Trim();
+        return string.IsNullOrWhiteSpace(trimmed) ? null : trimmed;
     }
 }
