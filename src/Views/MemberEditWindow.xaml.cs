@@ -101,10 +101,10 @@ public partial class MemberEditWindow : Window
         string name      = NameTextBox.Text.Trim();
 
         // Safely extract int selections
-        int? sponsorId   = SponsorComboBox.SelectedValue is int sid   ? sid  : (int?)null;
+        int? sponsorId   = SponsorComboBox.SelectedValue is int sid   ? sid  : null;
         // SelectedValue is an object that is null when nothing is picked, so the pattern match
         // yields null instead of throwing on a cast.
-        int? placementId = PlacementComboBox.SelectedValue is int pid ? pid  : (int?)null;
+        int? placementId = PlacementComboBox.SelectedValue is int pid ? pid  : null;
 
         string placementSide = GetComboBoxText(PlacementSideComboBox);
         string level         = GetComboBoxText(LevelComboBox);

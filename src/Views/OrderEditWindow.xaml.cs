@@ -77,7 +77,7 @@ public partial class OrderEditWindow : Window
             .ToListAsync();
         MemberComboBox.ItemsSource = members;
 
-        var products = await db.Products
+        _products = await db.Products
             .AsNoTracking()
             .OrderBy(x => x.ProductNo)
             .Select(x => new ProductOption
@@ -90,7 +90,6 @@ public partial class OrderEditWindow : Window
                 StockQuantity = x.StockQuantity
             })
             .ToListAsync();
-        _products = products;
 
         // Defaults for a new order: today, the first payment status and the second order status.
         // An edited order overwrites them below.

@@ -51,7 +51,7 @@ public partial class SponsorTreePage : UserControl
     {
         using var db = new AppDbContext();
 
-        var members = await db.Members
+        _members = await db.Members
             .AsNoTracking()
             .OrderBy(x => x.MemberNo)
             .Select(x => new OrganizationMemberSnapshot(
@@ -66,8 +66,6 @@ public partial class SponsorTreePage : UserControl
                 x.PersonalPV,
                 x.TeamPV))
             .ToListAsync();
-
-        _members = members;
 
         RebuildTree();
     }
@@ -145,7 +143,7 @@ public partial class SponsorTreePage : UserControl
         return node;
     }
 
-    private async void SearchButton_Click(object sender, RoutedEventArgs e)
+    private void SearchButton_Click(object sender, RoutedEventArgs e)
     {
         var keyword = SearchTextBox.Text.Trim();
 
@@ -193,8 +191,6 @@ public partial class SponsorTreePage : UserControl
         }
 
         RebuildTree();
-
-        await Task.CompletedTask;
     }
 
     private void ShowAllButton_Click(object sender, RoutedEventArgs e)
